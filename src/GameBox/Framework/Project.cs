@@ -8,7 +8,7 @@ namespace GameBox.Framework
 {
 	internal static class Project
 	{
-		private const string GAMEBOX_REMOTE = "http://203.0.113.10/GameBox/assets/";
+		private static string GAMEBOX_REMOTE { get { return Environment.GetEnvironmentVariable("GAMEBOX_REMOTE") ?? "http://203.0.113.10/GameBox/assets/"; } }
 		private const string GAMEBOX_FOLDER = "GameBox/";
 		private const string SERVICES_FILE = "services";
 		private const string PROJECT_FILE = "project";
@@ -40,7 +40,7 @@ namespace GameBox.Framework
 		/// </param>
 		public static ProjectConf ReadProject(string appFolder)
 		{
-			using(FileStream fs = new FileStream(new FileInfo(Path.Combine(Application.dataPath, GAMEBOX_FOLDER + PROJECT_FILE + FILE_EXTENSION)).FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+			using(FileStream fs = new FileStream(new FileInfo(Path.Combine(appFolder, GAMEBOX_FOLDER + PROJECT_FILE + FILE_EXTENSION)).FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 			{
 				var bytes = new byte[fs.Length];
 				fs.Read (bytes, 0, bytes.Length);

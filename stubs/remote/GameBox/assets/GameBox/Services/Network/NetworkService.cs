@@ -1,0 +1,1 @@
+// Placeholder for the remote's NetworkService file.
