@@ -100,11 +100,12 @@ namespace SimpleJson
 				return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
 			}
 			var result = Activator.CreateInstance(type);
-			if(result is IDictionary)
+			var dictionary = result as IDictionary;
+			if(null != dictionary)
 			{
 				foreach(var pair in fields)
 				{
-					((IDictionary)result)[pair.Key] = DeserializeObject(pair.Value, type.GetGenericArguments()[1]);
+					dictionary[pair.Key] = DeserializeObject(pair.Value, type.GetGenericArguments()[1]);
 				}
 				return result;
 			}
