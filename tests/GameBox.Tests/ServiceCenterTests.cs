@@ -41,6 +41,8 @@ namespace GameBox.Tests
 		public void Dispose()
 		{
 			listener.Close();
+			UnityEditor.EditorApplication.update = null;
+			UnityEditor.EditorHost.ProgressBarUp = false;
 			Environment.SetEnvironmentVariable("GAMEBOX_REMOTE", null);
 			Directory.SetCurrentDirectory(previousFolder);
 		}
@@ -57,6 +59,17 @@ namespace GameBox.Tests
 			Assert.Equal("1.0.0", projectConf.Version);
 			Assert.Equal(0L, projectConf.Services["com.giant.service.login"]);
 			Assert.Equal(0L, projectConf.Libraries["json"]);
+		}
+
+		[Fact]
+		public void CreateWarnsAndClosesTheBarWhenServicesCannotBeDownloaded()
+		{
+			File.Delete(Path.Combine(remote, "GameBox/assets/services.conf"));
+
+			var output = _Run("Create");
+
+			Assert.Contains("Warning: Download failed, please update again!\nGameBox: 100%\nAssets refreshed\n", output);
+			Assert.EndsWith(">\nWarning: Initial GameBox setting.\n[Create]\n", output);
 		}
 
 		[Fact]
@@ -101,14 +114,16 @@ namespace GameBox.Tests
 			File.WriteAllText(Path.Combine(remote, "GameBox/assets/json.conf"),
 				"{\"Id\":\"json\",\"Files\":[\"GameBox/Missing.cs\",\"../Outside.cs\",\"GameBox/Libraries/Json/Json.cs\"],\"Dependencies\":[]}");
 			File.WriteAllText(Path.Combine(remote, "GameBox/Outside.cs"), "// outside");
+			File.Delete(Path.Combine(remote, "GameBox/assets/com.giant.service.network.conf"));
 
-			var output = _Run("Json", "Update");
+			var output = _Run("Network", "Json", "Update");
 
 			Assert.Contains("Warning: Download failed, please update again!", output);
 			Assert.Contains("Warning: Skipped file outside of the project folder [../Outside.cs]", output);
 			Assert.Contains("GameBox: 100%\nAssets refreshed\n", output);
 			Assert.False(File.Exists(Path.Combine(project, "Outside.cs")));
 			Assert.True(File.Exists(_Asset("GameBox/Libraries/Json/Json.cs")));
+			Assert.False(File.Exists(_Asset("GameBox/Services/Network/NetworkService.cs")));
 			Assert.Equal(3, Project.ReadProject(_Asset("")).Files.Length);
 		}
 

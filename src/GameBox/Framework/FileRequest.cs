@@ -28,6 +28,8 @@ namespace GameBox.Framework
 			catch(WebException e)
 			{
 				Debug.LogException(e);
+				client.Dispose();
+				client = null;
 				
 				// Here is not normal
 				if(null != handler)
@@ -40,13 +42,13 @@ namespace GameBox.Framework
 
 		private void _OnDownloadDataCompleted(object sender, DownloadDataCompletedEventArgs args)
 		{
+			client.Dispose();
+			client = null;
 			if(null != handler)
 			{
 				handler(null == args.Error && !args.Cancelled ? args.Result : null);
 				handler = null;
 			}
-			client.Dispose();
-			client = null;
 		}
 	}
 	

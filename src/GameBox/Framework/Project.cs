@@ -118,6 +118,12 @@ namespace GameBox.Framework
 			var request = new FileRequest(GAMEBOX_REMOTE + SERVICES_FILE + FILE_EXTENSION);
 
 			request.Start(delegate(byte[] bytes) {
+				if(null == bytes)
+				{
+					Debug.LogWarning("Download failed, please update again!");
+					_NotifyAction(1F, callback);
+					return;
+				}
 
 				var fileInfo = new FileInfo(Path.Combine(appFolder, GAMEBOX_FOLDER + SERVICES_FILE + FILE_EXTENSION));
 				if (! Directory.Exists (fileInfo.DirectoryName)) {
@@ -137,6 +143,11 @@ namespace GameBox.Framework
 
 				var total = servicesConf.Core.Length;
 				var current = 0;
+
+				if(0 == total)
+				{
+					_NotifyAction(1F, callback);
+				}
 
 				for(var i = 0; i < total; ++i)
 				{
@@ -235,7 +246,7 @@ namespace GameBox.Framework
 					for(var i = 0; i < conf.Dependencies.Length; ++i)
 					{
 						var dependency = conf.Dependencies[i];
-						if(!services.Contains(dependency) && !libraries.Contains(dependency))
+						if(!services.Contains(dependency) && !libraries.Contains(dependency) && !queue.Contains(dependency))
 						{
 							queue.Enqueue(dependency);
 						}
@@ -254,6 +265,12 @@ namespace GameBox.Framework
 			var request = new FileRequest(GAMEBOX_REMOTE + assembly + FILE_EXTENSION);
 			
 			request.Start(delegate(byte[] bytes) {
+				if(null == bytes)
+				{
+					Debug.LogWarning("Download failed, please update again!");
+					_NotifyAction(new AssemblyConf() { Id = assembly, Files = new string[]{}, Dependencies = new string[]{} }, callback);
+					return;
+				}
 				_NotifyAction(SimpleJson.SimpleJson.DeserializeObject<AssemblyConf>(Encoding.UTF8.GetString(bytes)), callback);
 			});
 		}
