@@ -30,6 +30,20 @@ namespace GameBox.Framework
 		}
 
 		/// <summary>
+		/// Whether the pulled services exist.
+		/// </summary>
+		/// <returns>
+		///		<c>True</c> if the services exist; otherwise, <c>false</c>.
+		/// </returns>
+		/// <param name='appFolder'>
+		/// Application folder.
+		/// </param>
+		public static bool ServicesExists(string appFolder)
+		{
+			return File.Exists(new FileInfo(Path.Combine(appFolder, GAMEBOX_FOLDER + SERVICES_FILE + FILE_EXTENSION)).FullName);
+		}
+
+		/// <summary>
 		/// Reads the project.
 		/// </summary>
 		/// <returns>

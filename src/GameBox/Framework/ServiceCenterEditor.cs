@@ -40,7 +40,7 @@ namespace GameBox.Framework
 			public void PullAsync(Action<float> callback, bool save)
 			{
 				Project.PullAsync(dataPath, delegate(float progress) {
-					if(1F == progress && System.IO.File.Exists(System.IO.Path.Combine(dataPath, "GameBox/services.conf")))
+					if(1F == progress && Project.ServicesExists(dataPath))
 					{
 						servicesConf = Project.ReadServices(dataPath);
 
