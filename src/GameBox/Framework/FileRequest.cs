@@ -15,7 +15,7 @@ namespace GameBox.Framework
 		{
 			this.url = url + "?_t=" + DateTime.Now.Ticks;
 			client = new WebClient();
-			client.DownloadDataCompleted += new DownloadDataCompletedEventHandler(_OnDownloadDataCompleted);
+			client.DownloadDataCompleted += _OnDownloadDataCompleted;
 		}
 
 		public void Start(Action<byte[]> handler)
